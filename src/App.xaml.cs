@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace CheckExtractor
+{
+    public partial class App : Application
+    {
+    }
+}
