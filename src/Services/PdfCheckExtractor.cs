@@ -6,6 +6,7 @@ using System.Text.RegularExpressions;
 using CheckExtractor.Models;
 using UglyToad.PdfPig;
 using UglyToad.PdfPig.Content;
+using UglyToad.PdfPig.DocumentLayoutAnalysis.TextExtractor;
 
 namespace CheckExtractor.Services
 {
@@ -21,9 +22,10 @@ namespace CheckExtractor.Services
         private static readonly string[] OrderedLabels = new[] { "MICR", "Date", "Payee", "Numeric Amount", "Written Amount", "Memo" };
         /// <summary>
         /// Matches scores like 7.5, 95.0 or 100.0; a decimal digit is required, so whole numbers
-        /// are not taken as confidence.
+        /// are not taken as confidence, and no digit may touch it, so "25.0" inside "$125.00" is
+        /// not one.
         /// </summary>
-        private static readonly Regex ConfTokenRx = new(@"(?:(?:\d{1,2})|100)\.\d", RegexOptions.Compiled);
+        private static readonly Regex ConfTokenRx = new(@"(?<!\d)(?:(?:\d{1,2})|100)\.\d(?!\d)", RegexOptions.Compiled);
 
         public CheckData Extract(string pdfPath)
         {
@@ -89,9 +91,9 @@ namespace CheckExtractor.Services
             {
                 foreach (Page page in doc.GetPages())
                 {
-                    // Pages are separated by line breaks so line-anchored patterns do not join
-                    // text across pages.
-                    sb.AppendLine(page.Text);
+                    // Keeps the page's own line breaks, and separates pages by one, so
+                    // line-anchored patterns see each text line and do not join text across pages.
+                    sb.AppendLine(ContentOrderTextExtractor.GetText(page));
                 }
             }
             return sb.ToString();
@@ -272,7 +274,7 @@ namespace CheckExtractor.Services
         private static string ExtractWrittenAmountFree(string text, out float conf)
         {
             // "... and 00/100" or "... Dollars"
-            var rx = Regex.Match(text, @"(?im)^(.+?)\s+and\s+\d{1,2}/\d{2}\b");
+            var rx = Regex.Match(text, @"(?im)^(.+?)\s+and\s+\d{1,2}/100\b");
             // Group 0 keeps the whole line including the cents fraction, e.g. "One hundred and
             // 00/100".
             if (rx.Success) { conf = 88; return rx.Groups[0].Value.Trim(); }

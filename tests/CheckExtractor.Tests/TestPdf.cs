@@ -11,17 +11,14 @@ namespace CheckExtractor.Tests
     /// <summary>Writes small Letter-size test PDFs to temporary files.</summary>
     internal static class TestPdf
     {
-        /// <summary>One page per entry, 10-point lines from y 700 down, one every 14 points.</summary>
-        public static string Lines(params string[][] pages)
+        /// <summary>One page of 10-point lines from y 700 down, one every 14 points.</summary>
+        public static string Lines(params string[] lines)
             => Write(builder =>
             {
                 var font = builder.AddStandard14Font(Standard14Font.Helvetica);
-                foreach (var lines in pages)
-                {
-                    var page = builder.AddPage(PageSize.Letter);
-                    for (int i = 0; i < lines.Length; i++)
-                        page.AddText(lines[i], 10, new PdfPoint(72, 700 - 14 * i), font);
-                }
+                var page = builder.AddPage(PageSize.Letter);
+                for (int i = 0; i < lines.Length; i++)
+                    page.AddText(lines[i], 10, new PdfPoint(72, 700 - 14 * i), font);
             });
 
         /// <summary>A ruled grid whose top-left corner is (left, top), cells filled with text row by row.</summary>
