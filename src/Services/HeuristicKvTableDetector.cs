@@ -28,7 +28,7 @@ namespace CheckExtractor.Services
         public static List<TableBlock> ExtractFromPage(Page page)
         {
             // Build approximate lines with geometry
-            var wordsOrdered = page.GetWords()
+            var lines = page.GetWords()
                                    .GroupBy(w => Math.Round(w.BoundingBox.Bottom, 1))
                                    .Select(g => new LineInfo
                                    {
@@ -51,11 +51,11 @@ namespace CheckExtractor.Services
                 // dropped.
                 if (currentRows.Count >= 2)
                 {
-                    var rows = currentRows.Select(eh => new List<string> { eh.label, eh.value }).ToList();
-                    var left = currentRows.Min(ei => ei.geom.XLeft);
-                    var right = currentRows.Max(ej => ej.geom.XRight);
-                    var yTop = currentRows.Max(ek => ek.geom.YTop);
-                    var yBottom = currentRows.Min(el => el.geom.YBottom);
+                    var rows = currentRows.Select(r => new List<string> { r.label, r.value }).ToList();
+                    var left = currentRows.Min(r => r.geom.XLeft);
+                    var right = currentRows.Max(r => r.geom.XRight);
+                    var yTop = currentRows.Max(r => r.geom.YTop);
+                    var yBottom = currentRows.Min(r => r.geom.YBottom);
                     // PDF y grows upward, so Top is converted to a top-down offset; with page
                     // height 792 and yTop 700, Top is 92.
                     tables.Add(new TableBlock
@@ -70,7 +70,7 @@ namespace CheckExtractor.Services
                 currentRows.Clear();
             }
 
-            foreach (var line in wordsOrdered)
+            foreach (var line in lines)
             {
                 var m = LabelValueRx.Match(line.Text);
                 // Labels over 30 characters are treated as prose rather than a field name.
