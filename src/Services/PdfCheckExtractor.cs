@@ -42,19 +42,18 @@ namespace CheckExtractor.Services
 
             // 2) Otherwise, try line-by-line labeled values
             var lines = SplitLines(full);
-            string? val;
             float micrConf, dateConf, payeeConf, numericConf, writtenConf, memoConf;
 
             // MICR
-            val = ReadLabeled(lines, "MICR", out micrConf); data.Micr = val; data.SetConfidence("MICR", micrConf);
+            data.Micr = ReadLabeled(lines, "MICR", out micrConf); data.SetConfidence("MICR", micrConf);
             // Date
-            val = ReadLabeled(lines, "Date", out dateConf); data.Date = val; data.SetConfidence("Date", dateConf);
+            data.Date = ReadLabeled(lines, "Date", out dateConf); data.SetConfidence("Date", dateConf);
             // Payee
-            val = ReadLabeled(lines, "Payee", out payeeConf); data.Payee = val; data.SetConfidence("Payee", payeeConf);
+            data.Payee = ReadLabeled(lines, "Payee", out payeeConf); data.SetConfidence("Payee", payeeConf);
             // Numeric Amount / Written Amount / Memo
-            val = ReadLabeled(lines, "Numeric Amount", out numericConf); data.AmountNumeric = val; data.SetConfidence("AmountNumeric", numericConf);
-            val = ReadLabeled(lines, "Written Amount", out writtenConf); data.AmountWritten = val; data.SetConfidence("AmountWritten", writtenConf);
-            val = ReadLabeled(lines, "Memo", out memoConf); data.Memo = val; data.SetConfidence("Memo", memoConf);
+            data.AmountNumeric = ReadLabeled(lines, "Numeric Amount", out numericConf); data.SetConfidence("AmountNumeric", numericConf);
+            data.AmountWritten = ReadLabeled(lines, "Written Amount", out writtenConf); data.SetConfidence("AmountWritten", writtenConf);
+            data.Memo = ReadLabeled(lines, "Memo", out memoConf); data.SetConfidence("Memo", memoConf);
 
             // 3) Free-text fallbacks across the entire document
             if (string.IsNullOrWhiteSpace(data.AmountNumeric))
