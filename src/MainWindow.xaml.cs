@@ -45,8 +45,7 @@ namespace CheckExtractor
                 var tables = runner.ExtractTables(path);
 
                 // Show document text with markers placed inline at table positions
-                var docWithMarkers = BuildTextWithInlineTableMarkers(path, tables);
-                DocumentText.Text = docWithMarkers;
+                DocumentText.Text = BuildTextWithInlineTableMarkers(path, tables);
 
                 // The previous results are cleared before new ones are added, so repeated
                 // extractions do not stack up.
@@ -133,8 +132,7 @@ namespace CheckExtractor
                 var tables = runner.ExtractTables(path); // List<TableBlock> with .Page, .Rows, .Left, .Top, .Width, .Height
 
                 // Build & show structured JSON
-                var json = BuildStructuredJson(path, tables);
-                DocumentText.Text = json;
+                DocumentText.Text = BuildStructuredJson(path, tables);
 
                 // Also show the table preview
                 TablesHost.Children.Clear();
@@ -252,7 +250,6 @@ namespace CheckExtractor
                 // Group words into visual lines (top→bottom); lines that fall
                 // inside any table's bounding box are skipped (so tables don't appear twice).
                 var lines = page.GetWords()
-                    .ToList()
                     .GroupBy(w => Math.Round(w.BoundingBox.Bottom, 1))
                     .Select(g => new
                     {
@@ -377,7 +374,6 @@ namespace CheckExtractor
                         w.BoundingBox.Right > tb.XLeft &&
                         w.BoundingBox.Left < tb.XRight
                     ))
-                    .ToList()
                     .GroupBy(w => Math.Round(w.BoundingBox.Bottom, 1))
                     .Select(g => new
                     {
